@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -86,6 +89,56 @@ namespace PocketCamera.Tests
         public void Click(string button)
         {
             OnUi(() => { All(Window).OfType<Button>().First(b => b.Text == button).PerformClick(); return 0; });
+        }
+
+        /// <summary>The count of accepted frames in render-stats.json, which the host rewrites every second.</summary>
+        public long AcceptedFrames()
+        {
+            for (int i = 0; ; i++)
+            {
+                try { return Convert.ToInt64(Wire.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(Folder, "render-stats.json")))["acceptedFrames"]); }
+                catch (Exception) when (i < 10) { Thread.Sleep(50); }
+            }
+        }
+
+        /// <summary>The native App pairing code after a click on its refresh button, which lies in the advanced panel.</summary>
+        public string NativeCode()
+        {
+            if (Text("高级设置：原生 iPhone App（展开）") != null) Click("高级设置：原生 iPhone App（展开）");
+            Click("刷新原生 App 配对码");
+            return System.Text.RegularExpressions.Regex.Match(Text("原生 App 配对码"), "[0-9]{6}").Value;
+        }
+
+        /// <summary>Connects until the host no longer answers "busy", as it may for a moment after the last source left.</summary>
+        public static async Task<T> UntilFree<T>(Func<Task<T>> connect, Func<T, string> op) where T : IDisposable
+        {
+            for (int i = 0; ; i++)
+            {
+                T client = await connect();
+                if (op(client) != "busy" || i == 20) return client;
+                client.Dispose();
+                await Task.Delay(250);
+            }
+        }
+
+        /// <summary>Writes one packet of the given kind with a binary body, as a phone or the web service does.</summary>
+        public static void SendRaw(Stream stream, byte kind, byte[] body)
+        {
+            int length = body.Length + 1;
+            stream.Write(new[] { (byte)(length >> 24), (byte)(length >> 16), (byte)(length >> 8), (byte)length, kind }, 0, 5);
+            stream.Write(body, 0, body.Length);
+            stream.Flush();
+        }
+
+        public static byte[] Jpeg(Color color, int width = 640, int height = 480)
+        {
+            using (var bitmap = new Bitmap(width, height))
+            using (var stream = new MemoryStream())
+            {
+                using (Graphics graphics = Graphics.FromImage(bitmap)) graphics.Clear(color);
+                bitmap.Save(stream, ImageFormat.Jpeg);
+                return stream.ToArray();
+            }
         }
 
         public static IEnumerable<Control> All(Control parent)

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -22,6 +23,15 @@ namespace PocketCamera.Tests
             Desktop.Until(() => File.Exists(Path.Combine(desktop.Folder, "render-stats.json")) ? "" : null);
             string log = Path.Combine(desktop.Folder, "client.log");
             Assert.False(File.Exists(log) && File.ReadAllText(log).Contains("No usable LAN interface"));
+        }
+
+        [Fact]
+        public void ClosingHidesAndShowRequestBringsBack()
+        {
+            desktop.OnUi(() => { desktop.Window.Close(); return 0; });
+            Assert.False(desktop.OnUi(() => desktop.Window.Visible));
+            using (var show = EventWaitHandle.OpenExisting(@"Local\PocketCamera.Show")) show.Set();
+            Desktop.Until(() => desktop.OnUi(() => desktop.Window.Visible) ? "" : null, 3);
         }
     }
 }
