@@ -130,9 +130,9 @@ namespace PocketCamera.Tests
             stream.Flush();
         }
 
-        public static byte[] Jpeg(Color color, int width = 640, int height = 480)
+        public static byte[] Jpeg(Color color)
         {
-            using (var bitmap = new Bitmap(width, height))
+            using (var bitmap = new Bitmap(640, 480))
             using (var stream = new MemoryStream())
             {
                 using (Graphics graphics = Graphics.FromImage(bitmap)) graphics.Clear(color);
