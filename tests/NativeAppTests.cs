@@ -15,10 +15,15 @@ namespace PocketCamera.Tests
         [Fact]
         public async Task PairReconnectSendAndBusy()
         {
-            string token;
-            using (Phone phone = await Phone.Connect("phone-pair-test", code: desktop.NativeCode()))
+            string token, code = desktop.NativeCode();
+            using (Phone phone = await Phone.Open(), stranger = await Phone.Open())
             {
+                // Holds the UI thread, so the next code is not made yet when a device with no code follows.
+                desktop.Window.BeginInvoke(new Action(() => System.Threading.Thread.Sleep(2000)));
+                await phone.Auth("phone-pair-test", code: code);
                 Assert.Equal("ok", phone.Op);
+                await stranger.Auth("phone-stranger-test");
+                Assert.Equal("unauthorized", stranger.Op);
                 Assert.Equal(File.ReadAllText(Path.Combine(desktop.Folder, "host-id.txt")), phone.Answer["host"]);
                 using (SHA256 sha = SHA256.Create())
                     Assert.EndsWith(BitConverter.ToString(sha.ComputeHash(phone.Certificate)).Replace("-", ""), desktop.Text("电脑证书 SHA-256"));

@@ -80,10 +80,11 @@ internal sealed class Discovery : IDisposable
             .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback))
         foreach (var address in nic.GetIPProperties().UnicastAddresses.Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork))
         {
+            UdpClient udp = null;
             try
             {
                 var ip = address.Address;
-                var udp = new UdpClient(AddressFamily.InterNetwork)
+                udp = new UdpClient(AddressFamily.InterNetwork)
                     {
                         ExclusiveAddressUse = false  // reuse, not exclusive
                     };
@@ -123,10 +124,14 @@ internal sealed class Discovery : IDisposable
                 _ = Task.Run(async () =>
                 {
                     while (!stop.IsCancellationRequested)
-                    { try { await udp.SendAsync(response, response.Length, new IPEndPoint(IPAddress.Parse("224.0.0.251"), 5353)); await Task.Delay(10000, stop.Token); } catch { return; } }
+                    {
+                        // A failed send is retried at the next announcement; only stopping ends the loop.
+                        try { await udp.SendAsync(response, response.Length, new IPEndPoint(IPAddress.Parse("224.0.0.251"), 5353)); } catch (SocketException) { }
+                        try { await Task.Delay(10000, stop.Token); } catch { return; }
+                    }
                 });
             }
-            catch (Exception e) { log("Discovery: " + e.Message); }
+            catch (Exception e) { log("Discovery: " + e.Message); udp?.Dispose(); }
         }
         // Failures on single adapters are only logged, so an empty list is the one sign that
         // nothing is advertised.

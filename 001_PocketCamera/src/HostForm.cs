@@ -132,7 +132,8 @@ namespace PocketCamera
             VisibleChanged += delegate { previewEnabled = Visible; };
             FormClosing += delegate(object s, FormClosingEventArgs e) {
                 // Closing without Exit only hides the window to the tray; a real shutdown needs
-                // quitting to be set first.
+                // quitting to be set first, which a Windows logoff or shutdown does too.
+                if (e.CloseReason == CloseReason.WindowsShutDown) quitting = true;
                 if (!quitting) { e.Cancel = true; Hide(); return; }
                 // Setting frameReady wakes the output thread at once so it sees quitting within
                 // the one-second join.
@@ -326,9 +327,10 @@ namespace PocketCamera
                         // right code. NewCode clears the counts, so a refreshed code unlocks every
                         // address.
                         lock (failures) { failures.TryGetValue(remote, out int count); locked = count >= 5; failures[remote] = count + 1; }
-                        // An expired code and a wrong code get the same "unauthorized" reply, and
-                        // neither is told apart to the phone.
-                        expired = DateTime.UtcNow > codeExpiry || !Wire.Equal(code, pairing);
+                        // An expired code, a wrong code and no code get the same "unauthorized"
+                        // reply, and none is told apart to the phone. No code never matches, not
+                        // even the blanked code left by the last pairing.
+                        expired = DateTime.UtcNow > codeExpiry || pairing.Length == 0 || !Wire.Equal(code, pairing);
                         if (locked || expired) { await Wire.Send(tls, 3, new { op = "unauthorized" }); return; }
                         token = Wire.Random(32);
                         // The code is checked again under the lock and then blanked, so when two
@@ -336,7 +338,7 @@ namespace PocketCamera
                         // second throws and is logged.
                         lock (credentialsGate) { if (!Wire.Equal(code, pairing)) throw new IOException("Pairing code consumed"); code = ""; credentials[device] = token; SaveCredentials(); }
                         // NewCode touches the pair label, so it is marshalled to the UI thread;
-                        // the blank code stays in force until it runs.
+                        // until it runs, the blank code lets no device pair.
                         BeginInvoke(new Action(NewCode));
                     }
                     // Only one source, phone or web page, may feed the camera at a time; current
