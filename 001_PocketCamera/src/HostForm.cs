@@ -328,8 +328,8 @@ namespace PocketCamera
                         // address.
                         lock (failures) { failures.TryGetValue(remote, out int count); locked = count >= 5; failures[remote] = count + 1; }
                         // An expired code, a wrong code and no code get the same "unauthorized"
-                        // reply, and none is told apart to the phone. No code never matches, not
-                        // even the blanked code left by the last pairing.
+                        // reply, and none is told apart to the phone. An empty code matches
+                        // nothing, not even the code blanked by the last pairing.
                         expired = DateTime.UtcNow > codeExpiry || pairing.Length == 0 || !Wire.Equal(code, pairing);
                         if (locked || expired) { await Wire.Send(tls, 3, new { op = "unauthorized" }); return; }
                         token = Wire.Random(32);
