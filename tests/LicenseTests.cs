@@ -6,7 +6,9 @@ using Xunit;
 
 namespace PocketCamera.Tests
 {
-    // No key is made: every case here stays behind the signature check.
+    // No key is made: every case here stays behind the signature check. These run after the desktop
+    // has started, as two processes making Mono's first DPAPI user key at once keep different keys.
+    [Collection("desktop")]
     public class LicenseTests : IDisposable
     {
         readonly string cache = Path.Combine(Path.GetTempPath(), "pocketcamera-license-" + Guid.NewGuid().ToString("N") + ".bin");

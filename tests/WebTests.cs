@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -25,10 +26,10 @@ namespace PocketCamera.Tests
         public void ActivationIsRefusedAndBackgroundCheckDenies()
         {
             const string refusal = "授权未通过：无法连接发布者的授权服务器";
-            Desktop.Until(() => desktop.Text("网站连接正常"));
+            // The background check's denial is cached before the dialog reads the licence status.
+            Desktop.Until(() => File.Exists(Path.Combine(desktop.Folder, "license.bin")) ? "" : null);
             desktop.OnUi(() => desktop.Window.BeginInvoke(new MethodInvoker(() => desktop.Click("激活授权"))));
             Form dialog = Desktop.Until(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "激活授权"));
-            // The background check has already applied its denial to the licence status.
             Desktop.Until(() => Desktop.Texts(dialog).Count(t => t == refusal) == 1 ? "" : null, 10);
             dialog.Invoke(new MethodInvoker(() => { Desktop.All(dialog).OfType<TextBox>().Single().Text = "ABCD-1234"; Desktop.All(dialog).OfType<Button>().First().PerformClick(); }));
             Desktop.Until(() => Desktop.Texts(dialog).Count(t => t == refusal) == 2 ? "" : null, 10);
