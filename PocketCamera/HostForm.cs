@@ -83,9 +83,9 @@ namespace PocketCamera
             websiteState.AutoSize = true; websiteState.Text = "正在启动后台网站连接…"; panel.Controls.Add(websiteState);
             websiteCode.AutoSize = true; websiteCode.Font = new Font(Font.FontFamily, 15); panel.Controls.Add(websiteCode);
             panel.Controls.Add(new Label { Text = "手机固定网址：https://phone-lens.example", AutoSize = true });
-            var url = new FlowLayoutPanel { AutoSize = true };
-            panel.Controls.Add(url);
-            AddButton(url, "复制固定网址", delegate {
+            var urlButtons = new FlowLayoutPanel { AutoSize = true };
+            panel.Controls.Add(urlButtons);
+            AddButton(urlButtons, "复制固定网址", delegate {
                 try { Clipboard.SetText("https://phone-lens.example"); websiteState.Text = "固定网址已复制，可粘贴到手机浏览器或发送给自己"; }
                 catch (Exception ex) { MessageBox.Show("复制失败，请重试：" + ex.Message, "随行镜头"); }
             });
@@ -98,9 +98,9 @@ namespace PocketCamera
             pair.AutoSize = true; pair.Font = new Font(Font.FontFamily, 17); advanced.Controls.Add(pair);
             fingerprint.AutoSize = true; fingerprint.MaximumSize = new Size(740, 0); advanced.Controls.Add(fingerprint);
             advanced.Controls.Add(new Label { Text = "以下配对码和证书仅用于可选的原生 iPhone App；手机网页不需要这些信息。", AutoSize = true, MaximumSize = new Size(740, 0) });
-            var p = new FlowLayoutPanel { AutoSize = true }; advanced.Controls.Add(p);
-            AddButton(p, "刷新原生 App 配对码", NewCode);
-            AddButton(p, "忘记原生 App 配对", delegate {
+            var pairButtons = new FlowLayoutPanel { AutoSize = true }; advanced.Controls.Add(pairButtons);
+            AddButton(pairButtons, "刷新原生 App 配对码", NewCode);
+            AddButton(pairButtons, "忘记原生 App 配对", delegate {
                 if (MessageBox.Show("删除已配对的原生 App？网页配对不受影响。", "随行镜头",
                         MessageBoxButtons.YesNo) == DialogResult.Yes) { lock (credentialsGate) { credentials.Clear(); SaveCredentials(); } lock (gate) { if (current != null) current.Dispose(); } NewCode(); }
             });
@@ -154,19 +154,19 @@ namespace PocketCamera
 
         void ShowActivation()
         {
-            using (var dialog = new Form { Text = "激活授权", ClientSize = new System.Drawing.Size(580, 290),
+            using (var dialog = new Form { Text = "激活授权", ClientSize = new Size(580, 290),
                 FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent,
                 MinimizeBox = false, MaximizeBox = false, Font = Font, BackColor = BackColor, ForeColor = ForeColor,
                 ShowInTaskbar = false })
             {
                 var panel = new FlowLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(20), FlowDirection = FlowDirection.TopDown, WrapContents = false };
                 dialog.Controls.Add(panel);
-                var info = new Label { Text = licenseGate.Status, AutoSize = true, MaximumSize = new System.Drawing.Size(530, 0) };
+                var info = new Label { Text = licenseGate.Status, AutoSize = true, MaximumSize = new Size(530, 0) };
                 panel.Controls.Add(info);
                 panel.Controls.Add(new Label { Text = "输入发布者提供的激活码（与手机网页配对码不同）", AutoSize = true, Margin = new Padding(3, 15, 3, 6) });
                 var codeInput = new TextBox { Width = 520, MaxLength = 48, CharacterCasing = CharacterCasing.Upper, AccessibleName = "激活码" };
                 panel.Controls.Add(codeInput);
-                var result = new Label { AutoSize = true, MaximumSize = new System.Drawing.Size(530, 0), MinimumSize = new System.Drawing.Size(0, 48),
+                var result = new Label { AutoSize = true, MaximumSize = new Size(530, 0), MinimumSize = new Size(0, 48),
                     Margin = new Padding(3, 10, 3, 3) };
                 panel.Controls.Add(result);
                 var buttons = new FlowLayoutPanel { AutoSize = true };
@@ -311,8 +311,7 @@ namespace PocketCamera
                     // throws here and ends the connection through the catch below.
                     if (packet[0] != 1 || packet.Length > 8192) throw new IOException("Expected auth");
                     var auth = Wire.Json.Deserialize<Dictionary<string, string>>(System.Text.Encoding.UTF8.GetString(packet, 1, packet.Length - 1));
-                    var devices = auth;
-                    string device = Get(devices, "device"), token = Get(devices, "token"), pairing = Get(devices, "code");
+                    string device = Get(auth, "device"), token = Get(auth, "token"), pairing = Get(auth, "code");
                     if (device.Length < 8 || device.Length > 100) throw new IOException("Invalid device ID");
                     bool known;
                     // Wire.Equal is used for both the stored token and the pairing code, so a
@@ -321,7 +320,7 @@ namespace PocketCamera
                     lock (credentialsGate) known = credentials.TryGetValue(device, out string expected) && Wire.Equal(expected, token);
                     if (!known)
                     {
-                        bool locked, expired;
+                        bool locked, invalidCode;
                         // Failures are counted per remote address before the code is checked, so
                         // the sixth unknown attempt from one address is refused even with the
                         // right code. NewCode clears the counts, so a refreshed code unlocks every
@@ -330,8 +329,8 @@ namespace PocketCamera
                         // An expired code, a wrong code and no code get the same "unauthorized"
                         // reply, and none is told apart to the phone. An empty code matches
                         // nothing, not even the code blanked by the last pairing.
-                        expired = DateTime.UtcNow > codeExpiry || pairing.Length == 0 || !Wire.Equal(code, pairing);
-                        if (locked || expired) { await Wire.Send(tls, 3, new { op = "unauthorized" }); return; }
+                        invalidCode = DateTime.UtcNow > codeExpiry || pairing.Length == 0 || !Wire.Equal(code, pairing);
+                        if (locked || invalidCode) { await Wire.Send(tls, 3, new { op = "unauthorized" }); return; }
                         token = Wire.Random(32);
                         // The code is checked again under the lock and then blanked, so when two
                         // phones race with the same code only the first gets a token and the
@@ -355,8 +354,8 @@ namespace PocketCamera
                         Task<byte[]> framePending = Wire.Packet(tls);
                         // A phone that sends nothing for 15 seconds is dropped, which frees
                         // current and lets the output fall back to the waiting image.
-                        Task done2 = await Task.WhenAny(framePending, Task.Delay(15000));
-                        if (done2 != framePending) throw new IOException("Frame timeout");
+                        Task frameDone = await Task.WhenAny(framePending, Task.Delay(15000));
+                        if (frameDone != framePending) throw new IOException("Frame timeout");
                         packet = await framePending;
                         if (packet[0] == 2) AcceptFrame(packet);
                     }
@@ -512,11 +511,10 @@ namespace PocketCamera
                         // so a busy UI drops previews and does not pile up bitmaps.
                         if (previewEnabled && Interlocked.CompareExchange(ref previewQueued, 1, 0) == 0)
                         {
-                            Action assign = null;
                             Bitmap small = new Bitmap(frame ?? waiting, new Size(768, 432));
                             try
                             {
-                                if (assign == null) assign = delegate {
+                                Action assign = delegate {
                                     try { Image old = preview.Image; preview.Image = small; if (old != null) old.Dispose(); }
                                     finally { Interlocked.Exchange(ref previewQueued, 0); }
                                 };
