@@ -113,7 +113,7 @@ internal sealed class Discovery : IDisposable
                             // answered.
                             if (r.Buffer.Length >= 12 && (r.Buffer[2] & 0x80) == 0 &&
                                 (query.IndexOf("pocketcam", StringComparison.OrdinalIgnoreCase) >= 0
-                                 || query.IndexOf("pc-" + this.id, StringComparison.OrdinalIgnoreCase) >= 0))
+                                 || query.IndexOf("pc-" + id, StringComparison.OrdinalIgnoreCase) >= 0))
                                 await udp.SendAsync(response, response.Length, new IPEndPoint(IPAddress.Parse("224.0.0.251"), 5353));
                         }
                         catch (ObjectDisposedException) { return; }

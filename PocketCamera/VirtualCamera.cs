@@ -37,7 +37,7 @@ internal sealed class VirtualCamera:IDisposable {
         try{ try{locked=mutex.WaitOne(20);}catch(AbandonedMutexException){locked=true;} if(!locked)return false;
             view.SafeMemoryMappedViewHandle.AcquirePointer(ref pointer); byte* output=pointer+view.PointerOffset+32;
             // Rows are written bottom-up, so source row 1079 becomes output row 0.
-            for(int y=0;y<Height;y++){ uint* input=(uint*)((IntPtr)data.Scan0+(1079-y)*data.Stride); uint* line=(uint*)(output+y*Width*4);
+            for(int y=0;y<Height;y++){ uint* input=(uint*)((IntPtr)data.Scan0+(Height-1-y)*data.Stride); uint* line=(uint*)(output+y*Width*4);
                 // Red and blue are swapped, while alpha and green keep their positions.
                 for(int x=0;x<Width;x++){ uint p=input[x]; line[x]=(p&0xFF00FF00U)|((p&0x00FF0000U)>>16)|((p&0x000000FFU)<<16); }
             }
